@@ -90,7 +90,7 @@ internal static class ZebraPrint
         // labels need 2 × 5296 = 10592. The long literal keeps this from overflowing.
         if (count * (bytes * 2L + 96) > MaxBytes)
         {
-            throw new InvalidDataException("Zebra baskı işi 32 MB sınırını aşıyor.");
+            throw new InvalidDataException(IxbebexLanguage.Text("Zebra baskı işi 32 MB sınırını aşıyor."));
         }
         var job = new StringBuilder();
         // With 32 bits per pixel each row is exactly width × 4 bytes, so one flat copy matches the
@@ -211,7 +211,7 @@ internal static class ZebraPrint
                 if (!StartPagePrinter(handle)) throw new Win32Exception();
                 int written;
                 if (!WritePrinter(handle, data, data.Length, out written)) throw new Win32Exception();
-                if (written != data.Length) throw new IOException("Windows baskı verisinin tamamını almadı.");
+                if (written != data.Length) throw new IOException(IxbebexLanguage.Text("Windows baskı verisinin tamamını almadı."));
                 if (!EndPagePrinter(handle) || !EndDocPrinter(handle)) throw new Win32Exception();
                 return id;
             }
