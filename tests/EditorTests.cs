@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 using static Ui;
 
 public class EditorTests : Files
 {
-    internal const string Box = "{\"version\":1,\"width\":50,\"height\":30,\"items\":[{\"type\":\"box\",\"x\":1,\"y\":1,\"w\":10,\"h\":10,\"value\":\"\",\"size\":4}]}";
+    const string Box = "{\"version\":1,\"width\":50,\"height\":30,\"items\":[{\"type\":\"box\",\"x\":1,\"y\":1,\"w\":10,\"h\":10,\"value\":\"\",\"size\":4}]}";
+
     [Fact]
     public void StartOutsideTheLauncherAsksToInstallAndNoEndsIt()
     {
