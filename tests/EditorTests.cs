@@ -236,12 +236,8 @@ public class EditorTests : Files
     [Fact]
     public void ChoosingEnglishSavesItForTheNextStart()
     {
-        var file = Path.Combine(IxbebexLicense.Folder, "language.txt");
-        var saved = System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null;
-        bool english = IxbebexLanguage.English;
-        IxbebexLanguage.Use(false);
-        try
-        {
+        KeepingLanguage(file => {
+            IxbebexLanguage.Use(false);
             Editor(null, editor => {
                 using (var dialogs = new Dialogs("OK"))
                 {
@@ -253,11 +249,6 @@ public class EditorTests : Files
                     Assert.Equal(new[] { "Dil seçimi kaydedildi. Uygulamayı yeniden açın." }, dialogs.Messages);
                 }
             });
-        }
-        finally
-        {
-            if (saved == null) System.IO.File.Delete(file); else System.IO.File.WriteAllText(file, saved);
-            IxbebexLanguage.Use(english);
-        }
+        });
     }
 }

@@ -30,9 +30,16 @@ public class PrintTests : Files
         service.Dispose();
     }
 
+    /// <summary>Waits up to 30 s for what the queue hands on.</summary>
+    static bool Until(Func<bool> done)
+    {
+        for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
+        return done();
+    }
+
     static byte[] Wait(string path)
     {
-        for (int i = 0; i < 300 && !System.IO.File.Exists(path); i++) Thread.Sleep(100);
+        Until(() => System.IO.File.Exists(path));
         return System.IO.File.ReadAllBytes(path);
     }
 
@@ -102,9 +109,7 @@ public class PrintTests : Files
             Assert.Equal(4, Recorded(license).Single().count);
             var start = DateTime.Now.AddSeconds(-1);
             using (new Dialogs("PDF|OK")) Click(editor, "Yazdır / PDF");
-            Func<bool> written = () => Directory.Exists(pdf) && Directory.GetFiles(pdf, "*.pdf").Any(f => System.IO.File.GetLastWriteTime(f) > start);
-            for (int i = 0; i < 300 && !written(); i++) Thread.Sleep(100);
-            Assert.True(written());
+            Assert.True(Until(() => Directory.Exists(pdf) && Directory.GetFiles(pdf, "*.pdf").Any(f => System.IO.File.GetLastWriteTime(f) > start)));
             Assert.Empty(Recorded(license));
         });
     }

@@ -56,16 +56,13 @@ public class LanguageTests
     [Fact]
     public void TextTranslatesOnlyInEnglishAndFallsBackToTheKey()
     {
-        bool english = IxbebexLanguage.English;
-        try
-        {
+        Ui.KeepingLanguage(file => {
             IxbebexLanguage.Use(true);
             Assert.Equal("Save", IxbebexLanguage.Text("Kaydet"));
             Assert.Equal("Kaydet ", IxbebexLanguage.Text("Kaydet "));
             IxbebexLanguage.Use(false);
             Assert.Equal("Kaydet", IxbebexLanguage.Text("Kaydet"));
-        }
-        finally { IxbebexLanguage.Use(english); }
+        });
     }
 
     [Fact]
@@ -81,11 +78,8 @@ public class LanguageTests
     [Fact]
     public void SetSavesTheChoiceThatTheNextStartReads()
     {
-        var file = Path.Combine(IxbebexLicense.Folder, "language.txt");
-        var saved = File.Exists(file) ? File.ReadAllText(file) : null;
-        bool english = IxbebexLanguage.English;
-        try
-        {
+        Ui.KeepingLanguage(file => {
+            bool english = IxbebexLanguage.English;
             foreach (var choice in new[] { true, false })
             {
                 IxbebexLanguage.Set(choice);
@@ -94,12 +88,7 @@ public class LanguageTests
                 typeof(IxbebexLanguage).TypeInitializer.Invoke(null, null);
                 Assert.Equal(choice, IxbebexLanguage.English);
             }
-        }
-        finally
-        {
-            if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
-            IxbebexLanguage.Use(english);
-        }
+        });
     }
 }
 

@@ -34,6 +34,20 @@ static class Ui
         });
     }
 
+    /// <summary>Runs body with the saved language file's path, then puts back the saved choice and the one in use.</summary>
+    internal static void KeepingLanguage(Action<string> body)
+    {
+        var file = Path.Combine(IxbebexLicense.Folder, "language.txt");
+        var saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        bool english = IxbebexLanguage.English;
+        try { body(file); }
+        finally
+        {
+            if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
+            IxbebexLanguage.Use(english);
+        }
+    }
+
     internal static string T(string text) { return IxbebexLanguage.Text(text); }
     internal static IEnumerable<Control> All(Control control) { return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
     internal static T Get<T>(object target, string name)
