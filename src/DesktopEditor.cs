@@ -221,7 +221,7 @@ internal sealed class DesktopEditor : Form
         if (active != null)
         {
             Item item = active;
-            AddPropertyRow(Heading(Names[item.type].ToUpperInvariant()), null);
+            AddPropertyRow(Heading(Names[item.type].ToUpper(new CultureInfo("tr-TR"))), null);
             AddNumber("Sol (mm)", item.x, 0, 300, value => item.x = value, 1);
             AddNumber("Üst (mm)", item.y, 0, 300, value => item.y = value, 1);
             AddNumber("En (mm)", item.w, 1, 300, value => item.w = value, 1);

@@ -109,12 +109,13 @@ public class EditorTests : Files
     [Fact]
     public void PropertyFieldsChangeTheDesignAndFeedTheSerial()
     {
-        Editor(null, editor => {
+        KeepingLanguage(file => { IxbebexLanguage.Use(true); Editor(null, editor => {
             var item = Design(editor).items[0];
             ((NumericUpDown)Field(editor, "En (mm)")).Value = 80;
             Assert.StartsWith("80 × 40 mm", Status(editor));
             Assert.Contains(" * — ", editor.Text);
             Get<ListBox>(editor, "layers").SelectedIndex = 0;
+            Assert.Contains("TEXT", Get<TableLayoutPanel>(editor, "properties").Controls.OfType<Label>().Select(l => l.Text));
             ((NumericUpDown)Field(editor, "Sol (mm)")).Value = 12.3m;
             ((NumericUpDown)Field(editor, "Üst (mm)")).Value = 50;
             Assert.Equal(T("Metin") + " — " + T("Etiket sınırını aşan öğe var."), Status(editor));
@@ -132,7 +133,7 @@ public class EditorTests : Files
             start.Text = "9a";
             Call(start, "OnValidated", EventArgs.Empty);
             Assert.Equal("99", start.Text);
-        });
+        }); });
     }
 
     [Fact]
