@@ -128,8 +128,8 @@ internal sealed class DesktopEditor : Form
 
     private void ChangeLanguage(bool english)
     {
-        if (english == IxbebexLanguage.English) return;
         IxbebexLanguage.Set(english);
+        if (english == IxbebexLanguage.English) return;
         // The new language applies only after a restart, since labels are translated at
         // construction.
         MessageBox.Show(this, T("Dil seçimi kaydedildi. Uygulamayı yeniden açın."), IxbebexLanguage.Product);

@@ -246,7 +246,7 @@ public class EditorTests : Files
                     language.DropDownItems[1].PerformClick();
                     Assert.Equal("en", System.IO.File.ReadAllText(file));
                     language.DropDownItems[0].PerformClick();
-                    Assert.Equal("en", System.IO.File.ReadAllText(file));
+                    Assert.Equal("tr", System.IO.File.ReadAllText(file));
                     Assert.Equal(new[] { "Dil seçimi kaydedildi. Uygulamayı yeniden açın." }, dialogs.Messages);
                 }
             });

@@ -79,9 +79,9 @@ public class LanguageTests
     public void SetSavesTheChoiceThatTheNextStartReads()
     {
         Ui.KeepingLanguage(file => {
-            bool english = IxbebexLanguage.English;
             foreach (var choice in new[] { true, false })
             {
+                bool english = IxbebexLanguage.English;
                 IxbebexLanguage.Set(choice);
                 Assert.Equal(english, IxbebexLanguage.English);
                 // A new start runs the type's initializer again.
