@@ -23,7 +23,7 @@ internal static class ZebraPrint
     /// Matches exactly one label with no surrounding text and uppercase hex only. Groups: 1 width,
     /// 2 height, 3 total bytes, 4 field bytes, 5 bytes per row, 6 hex data.
     /// </summary>
-    private static readonly Regex Label = new Regex(
+    private static readonly Regex LabelLine = new Regex(
         @"\A\^XA\^PW([0-9]{1,3})\^LL([0-9]{1,4})\^LH0,0\^FO0,0\^GFA,([0-9]{1,6}),([0-9]{1,6}),([0-9]{1,3}),([A-F0-9]+)\^FS\^XZ\z");
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -172,7 +172,7 @@ internal static class ZebraPrint
         }
         for (int page = 0; page < count; page++)
         {
-            var match = Label.Match(lines[page]);
+            var match = LabelLine.Match(lines[page]);
             if (!match.Success) throw InvalidJob();
             int width = int.Parse(match.Groups[1].Value);
             int height = int.Parse(match.Groups[2].Value);
