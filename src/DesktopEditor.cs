@@ -241,7 +241,7 @@ internal sealed class DesktopEditor : Form
 
     private void AddNumber(string label, float initial, int min, int max, Action<float> set, int decimals = 1)
     {
-        var field = new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : (decimal)0.1, Value = (decimal)initial };
+        var field = new NumericUpDown { Minimum = min, Maximum = max, DecimalPlaces = decimals, Increment = decimals == 0 ? 1 : 0.1m, Value = (decimal)initial };
         field.ValueChanged += (s, e) => { set((float)field.Value); Changed(); };
         AddPropertyRow(new Label { Text = T(label), AutoSize = true, Anchor = AnchorStyles.Left }, field);
     }
@@ -348,32 +348,32 @@ internal sealed class DesktopEditor : Form
                 // The digit height is the smallest of 3 mm, a quarter of the item height, and 0.7
                 // mm of width per character. Example: w 62, h 19, 13 characters gives min(3, 4.75,
                 // 6.8) = 3 mm.
-                var text = Math.Min(3, Math.Min(item.h / 4, item.w / (value.Length * .7f)));
+                var textHeight = Math.Min(3, Math.Min(item.h / 4, item.w / (value.Length * .7f)));
                 // This leaves 1.4 times the digit height under the bars for the human-readable
                 // line.
-                float barsHeight = item.h - text * 1.4f;
+                float barsHeight = item.h - textHeight * 1.4f;
                 g.FillRectangle(Brushes.White, bounds);
                 // Each run of consecutive '1' modules is filled as one rectangle, so adjacent bars
                 // leave no hairline seams.
                 for (int x = 0; x < bits.Length; ) { if (bits[x] == '0') { x++; continue; }
-                    int y = x + 1; while (y < bits.Length && bits[y] == '1') y++;
+                    int end = x + 1; while (end < bits.Length && bits[end] == '1') end++;
                     // These offsets are the bar starts of the EAN-13 start, centre and end guards,
                     // assuming the pattern begins with 11 quiet modules. The same 11-module lead
                     // fixes the digit positions at 0, 14 and 61 modules below.
                     bool guard = item.type == "ean13" && (x == 11 || x == 13 || x == 57 || x == 59 || x == 103 || x == 105);
-                    g.FillRectangle(Brushes.Black, item.x + x * module, item.y, (y - x) * module, barsHeight + (guard ? Math.Min(5 * module, text * .75f) : 0));
-                    x = y;
+                    g.FillRectangle(Brushes.Black, item.x + x * module, item.y, (end - x) * module, barsHeight + (guard ? Math.Min(5 * module, textHeight * .75f) : 0));
+                    x = end;
                 }
                 var textBounds = new RectangleF(item.x, item.y + barsHeight, item.w, item.h - barsHeight);
                 if (item.type == "ean13")
                 {
                     // These substrings assume a value of at least 8 characters. The first digit
                     // sits in the quiet zone and the next six sit under the left half.
-                    DrawText(g, value.Substring(0,1), new RectangleF(item.x, textBounds.Y, 12 * module, textBounds.Height), text, true);
-                    DrawText(g, value.Substring(1,6), new RectangleF(item.x + 14 * module, textBounds.Y, 42 * module, textBounds.Height), text, true);
-                    DrawText(g, value.Substring(7), new RectangleF(item.x + 61 * module, textBounds.Y, 42 * module, textBounds.Height), text, true);
+                    DrawText(g, value.Substring(0,1), new RectangleF(item.x, textBounds.Y, 12 * module, textBounds.Height), textHeight, true);
+                    DrawText(g, value.Substring(1,6), new RectangleF(item.x + 14 * module, textBounds.Y, 42 * module, textBounds.Height), textHeight, true);
+                    DrawText(g, value.Substring(7), new RectangleF(item.x + 61 * module, textBounds.Y, 42 * module, textBounds.Height), textHeight, true);
                 }
-                else DrawText(g, value, textBounds, text, true);
+                else DrawText(g, value, textBounds, textHeight, true);
             }
             catch (InvalidDataException ex) { return T(Names[item.type]) + " — " + ex.Message; }
             finally { g.Restore(state); }
@@ -438,9 +438,9 @@ internal sealed class DesktopEditor : Form
         Validate(loaded); ReplaceDesign(loaded, path);
     }
 
-    private void ReplaceDesign(Design project, string path)
+    private void ReplaceDesign(Design replacement, string path)
     {
-        design = project; filePath = path; dirty = false; SetRecords(new List<Dictionary<string,string>>()); SelectItem(null); UpdateTitle();
+        design = replacement; filePath = path; dirty = false; SetRecords(new List<Dictionary<string,string>>()); SelectItem(null); UpdateTitle();
     }
 
     private static bool Range(float n, float low, float high) { return n >= low && n <= high; }
